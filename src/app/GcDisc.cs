@@ -137,7 +137,8 @@ internal sealed class GcDisc : IDisposable
         /// </summary>
         protected void ReadFile(long fileOff, Span<byte> dst)
         {
-            int got = RandomAccess.Read(File.SafeFileHandle, dst, fileOff);
+            File.Seek(fileOff, SeekOrigin.Begin);
+            int got = File.Read(dst);
             if (got < dst.Length)
             {
                 Holes++;
