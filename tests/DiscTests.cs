@@ -73,6 +73,12 @@ static class DiscImage
 
 public class DiscTests
 {
+    static void AssertFileTree(byte[] image, string output)
+    {
+        Assert.Equal(image.Skip(0x18000).Take(5000), File.ReadAllBytes(Path.Combine(output, "files", "sub", "b.bin")));
+        Assert.Equal(image.Skip(0x1A000).Take(300), File.ReadAllBytes(Path.Combine(output, "files", "a.txt")));
+    }
+
     [Fact]
     public void ExtractWritesSysAndTheFileTree()
     {
@@ -82,8 +88,7 @@ public class DiscTests
         Assert.EndsWith("extracted 2 files, holes 0", log);
         foreach (var (name, size) in new[] { ("boot.bin", 0x440), ("bi2.bin", 0x2000), ("apploader.img", 0x70), ("main.dol", 0x140), ("fst.bin", 0x100) })
             Assert.Equal(size, new FileInfo(Path.Combine(output, "sys", name)).Length);
-        Assert.Equal(image.Skip(0x18000).Take(5000), File.ReadAllBytes(Path.Combine(output, "files", "sub", "b.bin")));
-        Assert.Equal(image.Skip(0x1A000).Take(300), File.ReadAllBytes(Path.Combine(output, "files", "a.txt")));
+        AssertFileTree(image, output);
     }
 
     [Fact]
@@ -93,8 +98,7 @@ public class DiscTests
         Assert.True(ciso.Length < image.Length);
         var (code, output, _) = DiscImage.Extract(ciso, "disc.ciso");
         Assert.Equal(0, code);
-        Assert.Equal(image.Skip(0x18000).Take(5000), File.ReadAllBytes(Path.Combine(output, "files", "sub", "b.bin")));
-        Assert.Equal(image.Skip(0x1A000).Take(300), File.ReadAllBytes(Path.Combine(output, "files", "a.txt")));
+        AssertFileTree(image, output);
     }
 
     [Fact]
