@@ -85,7 +85,8 @@ sealed class MainForm : Form
             await Task.Run(extract.WaitForExit);
             code = extract.ExitCode;
         }
-        string[] log = File.ReadAllLines(Path.Combine(folder, "extract.log"));
+        string logFile = Path.Combine(folder, "extract.log");  // missing when the background mode died before writing it
+        string[] log = File.Exists(logFile) ? File.ReadAllLines(logFile) : [$"no log (exit code {code})"];
         if (code == 0)
         {
             ShowState($"The game is installed in {folder} ({log.Last(l => l.StartsWith("extracted "))}).");
