@@ -59,7 +59,7 @@ sealed class MainForm : Form
         try
         {
             using var image = GcDisc.Open(disc);
-            string problem = image.Problem()!;
+            string problem = image.Problem();
             if (problem.Length > 0)
             {
                 ShowState(problem);

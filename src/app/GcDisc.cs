@@ -35,7 +35,7 @@ internal sealed class GcDisc : IDisposable
     }
 
     /// <summary>Reason this disc can't be used as the re-master's base game, or an empty string if it can.</summary>
-    public string? Problem()
+    public string Problem()
     {
         if (!gameCube)
             return "That file is not a GameCube disc image (Wii, compressed .rvz/.nkit and other formats don't work: use a plain .iso or .ciso).";
